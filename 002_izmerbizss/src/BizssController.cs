@@ -77,9 +77,9 @@ namespace izmer_bizss
                     case 6:
                         break;
                 }
-                // Every part must contain ':', otherwise index 1 throws. Only the text between the
-                // first and second ':' becomes the value.
-                var parsChunked = par.Split(':');
+                // Every part must contain ':', otherwise index 1 throws. Everything after the
+                // first ':' becomes the value, so the time in Дата/Время keeps its own ':'.
+                var parsChunked = par.Split(new[] {':'}, 2);
                 para.Name = parsChunked[0];
                 para.Value = parsChunked[1];
                 pars.Add(para);

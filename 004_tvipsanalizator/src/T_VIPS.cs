@@ -194,8 +194,8 @@ namespace t_vips_analizator
 			{
 				// Example: "C:\logs\dev_x_1.log" gives the folder "C:\logs\T_VIPS_temp", which is
 				// created if absent, and returns "C:\logs\T_VIPS_temp\dev_1.log". The file name
-				// needs at least three '_' parts.
-				string[] pathArr = path.Split('\\');
+				// needs at least three '_' parts. Paths are split and joined at the platform's separator.
+				string[] pathArr = path.Split(Path.DirectorySeparatorChar);
 				string[] inPath = pathArr[pathArr.Length - 1].Split('_');
                 string[] pathArrTmp = new string[pathArr.Length + 1];
                 string[] tmpFilesPathArr = new string[pathArr.Length];
@@ -204,7 +204,7 @@ namespace t_vips_analizator
                 tmpFilesPathArr[tmpFilesPathArr.Length - 1] = TempDirName;
 				var tmpFilesPathBuilder = new StringBuilder();
 				foreach (var s in tmpFilesPathArr)
-					tmpFilesPathBuilder.Append(s + '\\');
+					tmpFilesPathBuilder.Append(s + Path.DirectorySeparatorChar);
 				tmpFilesPathBuilder.Remove(tmpFilesPathBuilder.Length - 1, 1);//убираю последний слэш
                 var tmpFilesPath = tmpFilesPathBuilder.ToString();
 				if (!Directory.Exists(tmpFilesPath)) Directory.CreateDirectory(tmpFilesPath);
@@ -215,7 +215,7 @@ namespace t_vips_analizator
                 pathArrTmp[pathArrTmp.Length - 1] = inPath[0]+"_"+inPath[2];
 				var tmpPathBuilder = new StringBuilder();
                 foreach (var s in pathArrTmp)
-					tmpPathBuilder.Append(s + '\\');
+					tmpPathBuilder.Append(s + Path.DirectorySeparatorChar);
 				tmpPathBuilder.Remove(tmpPathBuilder.Length - 1, 1);//убираю последний слэш
 				return tmpPathBuilder.ToString();
 			}
