@@ -273,7 +273,10 @@ namespace izmer_bizss
         {
             // The standard's fraction is padded to 7 digits and the norm's comma is removed. For
             // example, "0,123" and "1,5" give "1230000" + "15" = "123000015", the 9 digits
-            // Setparams requires.
+            // Setparams requires. Both boxes are checked first, as their timers would, so text
+            // typed within the 600 ms delay is sent only when it matches, else reverted.
+            CheckTextBox(EtalonBox, StandardRegex);
+            CheckTextBox(NormBox, NormRegex);
             var standardStr = EtalonBox.Text.Split(new[] {','})[1];
             var zerosToAdd = 7 - (standardStr.Length);
             var job = zerosToAdd;

@@ -46,12 +46,12 @@ namespace SCS_350_snmp
         public static string GetStatus(string ip)
         {
             var result = Worker.GetStatusVariables(ip);
-            // An empty first branch is reported as "ok" without looking at the other branches.
-            if (result[0].Count == 0)
+            // Only a walk in which every branch came back empty is reported as "ok" here.
+            if (result.All(list => list.Count == 0))
                 return "ok";
             // ".1.3" is the marker SnmpHelper.Walk puts in slot 0 on a timeout, so it means no
             // connection rather than an alarm.
-            if (result[0][0].Id.ToString() == ".1.3")
+            if (result[0].Count > 0 && result[0][0].Id.ToString() == ".1.3")
                 return "err:Нет связи с устройством";
             var message = new List<VariableWithError>();
             var retStr = new StringBuilder();

@@ -487,7 +487,7 @@ namespace t_vips_analizator
 			}
 			// One mutex per device serialises trap storage against CreateLogs, which drains the
 			// same dictionary.
-			if (!_trapsMtx.ContainsKey(devName)) _trapsMtx.Add(devName, new Mutex());
+			lock (_trapsMtx) if (!_trapsMtx.ContainsKey(devName)) _trapsMtx.Add(devName, new Mutex());
 			_trapsMtx[devName].WaitOne();
 			try
 			{
@@ -558,8 +558,8 @@ namespace t_vips_analizator
 				for (int j = (File.Exists(logFilePath))?1:0; j < varList[0].Count - CIStatus; j++)//выхожу за рамки числа вхождений в лог - 1
 				{
 					var newRecord = new LogRecord();
-					// If a column list is shorter, the IndexOutOfRangeException breaks out of the
-					// field loop. The record then keeps the fields read so far.
+					// If a column list is shorter, the ArgumentOutOfRangeException of its indexer
+					// breaks out of the field loop. The record then keeps the fields read so far.
 					for (int i = 0; i < varList.Count(); i++)//выхожу за рамки числа полей в записи лога в том случае, если на устройстве отключены показываемые поля
 					{
 						try
@@ -642,6 +642,7 @@ namespace t_vips_analizator
 							}
 						}
 						catch (IndexOutOfRangeException) { break; }
+						catch (ArgumentOutOfRangeException) when (j + corIndexes[i] >= varList[i].Count) { break; }
 					}
 					if (j != 0)
 					{
@@ -697,7 +698,7 @@ namespace t_vips_analizator
 			// The temp file is read before the lock. Traps are merged and then cleared inside the
 			// lock, so each trap is applied once. Polled records are merged last.
 			Dictionary<int, LogRecord> recordsFromTemp = LogRecord.ReadFile(tempFilePath);
-            if (!_trapsMtx.ContainsKey(devName)) _trapsMtx.Add(devName, new Mutex());
+            lock (_trapsMtx) if (!_trapsMtx.ContainsKey(devName)) _trapsMtx.Add(devName, new Mutex());
 			_trapsMtx[devName].WaitOne();
             try
             {

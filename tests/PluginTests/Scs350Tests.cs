@@ -6,8 +6,8 @@ using Xunit;
 namespace PluginTests
 {
     /// <summary>
-    /// Starts the SCS 350 stand-in (stubs/scs350-snmpd.conf, 127.0.0.2) and a unit whose values
-    /// are all 1 (127.0.0.4).
+    /// Starts the SCS 350 stand-in (stubs/scs350-snmpd.conf, 127.0.0.2), a unit whose values
+    /// are all 1 (127.0.0.4) and one with nothing in the first branch (127.0.0.6).
     /// </summary>
     public sealed class Scs350Units : IDisposable
     {
@@ -18,11 +18,15 @@ namespace PluginTests
             "override .1.3.6.1.4.1.21678.20.10.1.1.2.1 integer 1\n" +
             "override .1.3.6.1.4.1.21678.20.13.1.2.1 integer 1\n" +
             "override .1.3.6.1.4.1.21678.20.18.1.1.1 integer 1\n");
+        private readonly Snmpd _firstBranchEmpty = new Snmpd(null,
+            "agentaddress udp:127.0.0.6:161\n" +
+            "override .1.3.6.1.4.1.21678.20.15.1.2.1 integer 4\n");
 
         public void Dispose()
         {
             _alarms.Dispose();
             _normal.Dispose();
+            _firstBranchEmpty.Dispose();
         }
     }
 
@@ -39,6 +43,7 @@ namespace PluginTests
             Assert.Equal("Alarm:Branch 20.10.1.1, column 2 [2]: 0;" +
                          "Alarm:Branch 20.14.1, column 2 [1]: 3;" +
                          "Alarm:Branch 20.17.1, column 1 [1]: 2;", Scs350Worker.CallMethod("getstatus", "127.0.0.2"));
+            Assert.Equal("Alarm:Branch 20.15.1, column 2 [1]: 4;", Scs350Worker.CallMethod("getstatus", "127.0.0.6"));
         }
 
         [Fact]

@@ -12,14 +12,27 @@ namespace PluginTests
 {
     /// <summary>
     /// Starts the T-VIPS stand-in (stubs/tvips-snmpd.conf, 127.0.0.3) and a unit with an alarm
-    /// of unknown severity (127.0.0.5).
+    /// of unknown severity and a log whose Details column is a row short (127.0.0.5).
     /// </summary>
     public sealed class TVipsUnits : IDisposable
     {
         private readonly Snmpd _unit = new Snmpd("tvips-snmpd.conf");
         private readonly Snmpd _unknown = new Snmpd(null,
             "agentaddress udp:127.0.0.5:161\n" +
-            "override .1.3.6.1.4.1.22909.1.1.1.20.1.5.1 integer 7\n");
+            "override .1.3.6.1.4.1.22909.1.1.1.20.1.5.1 integer 7\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.3.1 integer 5\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.6.1 octet_str \"Input loss\"\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.11.1 octet_str \"ASI 1\"\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.13.1 octet_str \"No signal\"\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.14.1 octet_str 0x07EA0C0D0A1E0000\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.2.1 object_id .1.3.6.1.4.1.22909.1.1.0.2\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.7.1 integer 101\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.3.2 integer 3\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.6.2 octet_str \"PCR jitter\"\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.11.2 octet_str \"TS 2\"\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.14.2 octet_str 0x07EA0C0D0B0F0500\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.2.2 object_id .1.3.6.1.4.1.22909.1.1.0.2\n" +
+            "override .1.3.6.1.4.1.22909.1.1.1.21.1.7.2 integer 102\n");
 
         public void Dispose()
         {
@@ -66,6 +79,10 @@ namespace PluginTests
                 "Minor;PCR jitter;TS 2;Above limit;2026-12-13 11:15:5;;"
             }, File.ReadAllLines(_logPath));
             Assert.Contains("Minor;PCR jitter;TS 2;Above limit;2026-12-13 11:15:5;;103;", File.ReadAllLines(TempFile));
+
+            var shortLog = Path.Combine(Path.GetDirectoryName(_logPath), "tvips_x_5.log");
+            Assert.Equal("ok", T_VIPS.CallMethod("getlog", "127.0.0.5", shortLog));
+            Assert.Contains("Major;Input loss;ASI 1;No signal;2026-12-13 10:30:0;;", File.ReadAllLines(shortLog));
 
             Assert.Equal("ok", T_VIPS.CallMethod("flush"));
             Assert.False(Directory.Exists(Path.GetDirectoryName(TempFile)));
