@@ -101,10 +101,7 @@ namespace izmer_bizss
             // The out address must be assigned before the parse can fail, so it starts as 0.0.0.0.
             // The socket is created even when the address is invalid, so callers close it on every
             // path.
-            byte[] b;
-            var b1 = new byte[4];
-            b = b1;
-            ipd = new IPAddress(b);
+            ipd = new IPAddress(new byte[4]);
 
             CreateSocket(out soc);
             try
@@ -488,8 +485,6 @@ namespace izmer_bizss
 
             // Missing entries in pars raise IndexOutOfRangeException, which each case reports as
             // arguments_count. "traphandle" and "flush" ignore pars.
-            string s;
-            Exception e;
             switch (func)
             {
                 //Проверка предупреждений и ошибок. 
@@ -497,79 +492,67 @@ namespace izmer_bizss
                     try
                     {
                         //Проверяем каждый параметр. Если вышли за норму - возвращаем различного рода ошибки, иначе - "ok".
-                        s = Getstatus(pars[0]);
-                        return s;
+                        return Getstatus(pars[0]);
                     }
                     catch (Exception ex)
                     {
-                        e = ex;
-                        if (e is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
-                        return "err:"+e.Message;
+                        if (ex is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
+                        return "err:"+ex.Message;
                     }
                 //Метод для чтения информационных полей устройства.
                 case "getparams":
                     try
                     {
                         //Опрос устройства о его параметрах. 
-                        s = Getparams(pars[0]); //Get device params.
-                        return s;
+                        return Getparams(pars[0]); //Get device params.
                     }
                     catch (Exception ex)
                     {
-                        e = ex;
-                        if (e is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
-                        return "err:" + e.Message;
+                        if (ex is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
+                        return "err:" + ex.Message;
                     }
                 //Метод для обработки SNMP-ловушки.
                 case "traphandle":
                     try
                     {
-                        s = TrapHandle("",new byte[0], DateTime.Now);
-                        return s;
+                        return TrapHandle("",new byte[0], DateTime.Now);
                     }
                     catch (Exception ex)
                     {
-                        e = ex;
-                        return "err:" + e.Message;
+                        return "err:" + ex.Message;
                     }
                 //Метод для сохранения журнала событий.
                 case "getlog":
                     try
                     {
-                        s = Getlog(pars[0],pars[1]);
-                        return s;
+                        return Getlog(pars[0],pars[1]);
                     }
                     catch (Exception ex)
                     {
-                        e = ex;
-                        if (e is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
-                        return "err:" + e.Message;
+                        if (ex is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
+                        return "err:" + ex.Message;
                     }
                 //Установка параметров на устройстве.
                 case "setparams":
                     try
                     {
-                        s = Setparams(pars[0],pars[1]);
-                        return s;
+                        return Setparams(pars[0],pars[1]);
                     }
                     catch(Exception ex)
                     {
-                        e = ex;
-                        if (e is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
-                        return "err:" + e.Message;
+                        if (ex is IndexOutOfRangeException) return "err:wrong_input_data:arguments_count";
+                        return "err:" + ex.Message;
                     }
 
                 //Метод для сброса всех внутренних параметров взаимодействия.
                 case "flush":
                     try
                     {
-                        s = Flush();
-                        return s;
+                        return Flush();
                     }
                     catch (Exception ex)
                     {
-                        e = ex;
-                        return "err:" + e.Message;
+                        return "err:" + ex.Message;
                     }
                 default:
                     return "err:Такой функции не существует";

@@ -53,18 +53,14 @@ namespace izmer_bizss
         {
             _normBoxTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-            var box = state as TextBox;
-
-            CheckTextBox(box, NormRegex);
+            CheckTextBox(state as TextBox, NormRegex);
         }
 
         private void EtalonTimerCallback(object state)
         {
             _etalonBoxTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-            var box = state as TextBox;
-
-            CheckTextBox(box, StandardRegex);
+            CheckTextBox(state as TextBox, StandardRegex);
         }
 
         /// <summary>
@@ -278,12 +274,11 @@ namespace izmer_bizss
             CheckTextBox(EtalonBox, StandardRegex);
             CheckTextBox(NormBox, NormRegex);
             var standardStr = EtalonBox.Text.Split(new[] {','})[1];
-            var zerosToAdd = 7 - (standardStr.Length);
-            var job = zerosToAdd;
-            while (job > 0)
+            var zerosToAdd = 7 - standardStr.Length;
+            while (zerosToAdd > 0)
             {
                 standardStr += "0";
-                job--;
+                zerosToAdd--;
             }
             var normStr = NormBox.Text.Remove(1,1);
             return standardStr + normStr;
