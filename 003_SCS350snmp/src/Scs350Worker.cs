@@ -60,19 +60,19 @@ namespace SCS_350_snmp
                 // After a timeout, slots past the failed branch stay null and are skipped here.
                 if (list == null)
                     continue;
-                foreach (var keyValue in list)
+                foreach (var variable in list)
                 {
-                    if (IgnoreOids.Contains(GetOidHead(keyValue.Id.ToString())))
+                    if (IgnoreOids.Contains(GetOidHead(variable.Id.ToString())))
                         continue;
                     // "1" is taken as the normal state; any other value, including non-numeric
                     // data, becomes an alarm.
-                    if (keyValue.Data.ToString() != "1")
+                    if (variable.Data.ToString() != "1")
                     {
                         var variableWithError = new VariableWithError
                         {
-                            Oid = keyValue.Id.ToString(),
-                            Data = keyValue.Data.ToString(),
-                            OidTail = GetOidTail(keyValue.Id.ToString())
+                            Oid = variable.Id.ToString(),
+                            Data = variable.Data.ToString(),
+                            OidTail = GetOidTail(variable.Id.ToString())
                         };
                         FillInfo(ref variableWithError);
                         message.Add(variableWithError);
@@ -89,18 +89,17 @@ namespace SCS_350_snmp
         /// Opens the MIB file from the working directory on each call and looks up a description
         /// keyed by "-- " plus the OID head without its leading dot.
         /// </summary>
-        private static void FillInfo(ref VariableWithError var)
+        private static void FillInfo(ref VariableWithError variable)
         {
             var reader = new MibMyReader("SCREENSERVICE-MAINMETERvX14-MIB.my");
-            var description = new StringBuilder(var.Oid.Length + 2);
-            description.Append("-- ");
-            var head = GetOidHead(var.Oid);
+            var key = new StringBuilder(variable.Oid.Length + 2);
+            key.Append("-- ");
+            var head = GetOidHead(variable.Oid);
             // Drops the leading dot, so ".1.3.6.1.4.1.21678.20.13.1.1.5" becomes the key "--
             // 1.3.6.1.4.1.21678.20.13.1.1".
             head = head.Remove(0, 1);
-            description.Append(head);
-            var info = reader.FindDescription(description.ToString());
-            var.Info = info;
+            key.Append(head);
+            variable.Info = reader.FindDescription(key.ToString());
             reader.CloseStream();
         }
 
@@ -134,8 +133,7 @@ namespace SCS_350_snmp
                 case "getstatus":
                     try
                     {
-                        var ret = GetStatus(pars[0].ToString());
-                        return ret;
+                        return GetStatus(pars[0].ToString());
                     }
                     catch (Exception e)
                     {
@@ -148,8 +146,7 @@ namespace SCS_350_snmp
                 case "getparams":
                     try
                     {
-                        var ret =Getparams(pars[0].ToString());
-                        return ret;
+                        return Getparams(pars[0].ToString());
                     }
                     catch (Exception e)
                     {
@@ -161,8 +158,7 @@ namespace SCS_350_snmp
                     try
                     {
                         // Incoming arguments are ignored; the trap handler always returns "ok".
-                        var ret = TrapHandle("", new byte[0], DateTime.Now);
-                        return ret;
+                        return TrapHandle("", new byte[0], DateTime.Now);
                     }
                     catch (Exception e)
                     {
@@ -184,8 +180,7 @@ namespace SCS_350_snmp
                 case "flush":
                     try
                     {
-                        var ret = Flush();
-                        return ret;
+                        return Flush();
                     }
                     catch (Exception e)
                     {

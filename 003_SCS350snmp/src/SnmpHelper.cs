@@ -28,10 +28,9 @@ namespace SCS_350_snmp
             var vars = new List<Variable>[Params.Count()];
             var ipEndPoint = new IPEndPoint(IPAddress.Parse(ip), 161);
             var i = 0;
-            List<Variable> list;
             foreach (var param in Params)
             {
-                list = new List<Variable>();
+                var list = new List<Variable>();
                 try
                 {
                     Messenger.Walk(VersionCode.V1, ipEndPoint, new OctetString(Community), param, list, TimeOut, walkMode);

@@ -38,8 +38,7 @@ namespace SCS_350_snmp
         {
             if (!_statusOidsInit)
                 throw new Exception("Status OIDs not set.");
-            var sessions = SnmpHelper.Walk(ip, _statusParams);
-            return sessions;
+            return SnmpHelper.Walk(ip, _statusParams);
         }
 
         public List<Variable>[] GetLogVariables(string ip)
@@ -47,8 +46,7 @@ namespace SCS_350_snmp
             // The message says "Status" even though this is the log-list check.
             if (!_logOidsInit)
                 throw new Exception("Status OIDs not set.");
-            var sessions = SnmpHelper.Walk(ip, _logParams);
-            return sessions;
+            return SnmpHelper.Walk(ip, _logParams);
         }
     }
 }
