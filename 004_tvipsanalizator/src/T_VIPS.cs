@@ -28,8 +28,7 @@ namespace t_vips_analizator
 		/// <returns> об'ект класса-наследника <see cref="DeviceControl"/></returns>
 		public DeviceControl GetController(string ip)
 		{
-			var control = new MyDeviceControl { IpAddress = ip };
-			return control;
+			return new MyDeviceControl { IpAddress = ip };
 		}
 		#region Trap's page
 
@@ -232,11 +231,11 @@ namespace t_vips_analizator
 				var fileInfo = new FileInfo(path);
 				var fileName = fileInfo.Name;
 				var fileNameArr = fileName.Split('_');
-				var devName1 = fileNameArr[0];
-				var fileNameArr2 = fileNameArr[2];
-				var fnaArr = fileNameArr2.Split('.');
-				var devName2 = fnaArr[0];
-				return devName1 + "_" + devName2;
+				var deviceType = fileNameArr[0];
+				var numberWithExtension = fileNameArr[2];
+				var numberArr = numberWithExtension.Split('.');
+				var deviceNumber = numberArr[0];
+				return deviceType + "_" + deviceNumber;
 			}
 
 			/// <summary>
@@ -276,14 +275,13 @@ namespace t_vips_analizator
 
 			private static void PrepairForVars(out List<ObjectIdentifier> Params, out List<Variable>[] vars)
 			{
-				var identifiers = new List<ObjectIdentifier>(4)
+				Params = new List<ObjectIdentifier>(4)
 					{
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.20.1.5"),
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.20.1.4"),
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.20.1.8"),
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.20.1.9")
 					};
-				Params = identifiers;
 				// Getstatus reads these four lists by position, in the order of the identifiers
 				// above.
 				vars = new List<Variable>[4];
@@ -295,7 +293,7 @@ namespace t_vips_analizator
 
 			private static void PrepairForLogs(out List<ObjectIdentifier> Params, out List<Variable>[] vars)
 			{
-				var identifiers = new List<ObjectIdentifier>(7)
+				Params = new List<ObjectIdentifier>(7)
 					{
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.21.1.3"),
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.21.1.6"),
@@ -305,7 +303,6 @@ namespace t_vips_analizator
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.21.1.2"),
 						new ObjectIdentifier("1.3.6.1.4.1.22909.1.1.1.21.1.7")
 					};
-				Params = identifiers;
 				vars = new List<Variable>[7];
 				for (var i = 0; i < vars.Length; i++)
 				{
@@ -402,15 +399,15 @@ namespace t_vips_analizator
 				// in PrepairForLogs. The last arc of its OID is the table index of that row. The
 				// first column uses Int32.Parse and throws on a bad value; the other columns
 				// return -1 instead.
-				string octetInString = varList[0][1].Id.ToString();
-				string[] strSplit = octetInString.Split('.');
+				string idString = varList[0][1].Id.ToString();
+				string[] strSplit = idString.Split('.');
 				corList[0] = Int32.Parse(strSplit[strSplit.Length - 1]);
 				int s_min = corList[0];
 				int s_max = corList[0];//нахожу первый элемент
 				for (int i = 1; i < varList.Length; i++)
 				{
-					octetInString = varList[i][1].Id.ToString();
-					strSplit = octetInString.Split('.');
+					idString = varList[i][1].Id.ToString();
+					strSplit = idString.Split('.');
 					if (!Int32.TryParse(strSplit[strSplit.Length - 1], out corList[i])) return -1;
 					if (corList[i] > s_max) s_max = corList[i];
 					if (corList[i] < s_min) s_min = corList[i];
@@ -454,7 +451,7 @@ namespace t_vips_analizator
 			var logR = new LogRecord();
 			var objectIdType = trap.Enterprise.ToString();
 			//трап содержит переменные в определённой последовательности
-			IList<Variable> traps = trap.Scope.Pdu.Variables;
+			IList<Variable> variables = trap.Scope.Pdu.Variables;
 			var sb = new StringBuilder();
 			// The parts are not zero-padded, so 5 minutes appears as "5". This matches the format
 			// Getlog builds from polled times.
@@ -466,11 +463,11 @@ namespace t_vips_analizator
 						date.Second.ToString(CultureInfo.InvariantCulture));
 			// A severity code outside 1 to 6 throws KeyNotFoundException here, and the trap is not
 			// stored.
-			logR.Severity = LogRecord.LogSeverities[traps[(int)LogRecord.LogVar.Severity].Data.ToString()];
-			logR.Name = traps[(int)LogRecord.LogVar.AlarmName].Data.ToString();
-			logR.Source = traps[(int)LogRecord.LogVar.SourceText].Data.ToString();
-			logR.Details = traps[(int)LogRecord.LogVar.Details].Data.ToString();
-			logR.RefNumber = Int32.Parse(traps[(int)LogRecord.LogVar.RefNumber].Data.ToString());
+			logR.Severity = LogRecord.LogSeverities[variables[(int)LogRecord.LogVar.Severity].Data.ToString()];
+			logR.Name = variables[(int)LogRecord.LogVar.AlarmName].Data.ToString();
+			logR.Source = variables[(int)LogRecord.LogVar.SourceText].Data.ToString();
+			logR.Details = variables[(int)LogRecord.LogVar.Details].Data.ToString();
+			logR.RefNumber = Int32.Parse(variables[(int)LogRecord.LogVar.RefNumber].Data.ToString());
 			logR.OnTime = sb.ToString();
 			// An enterprise OID matching none of the three leaves RecordType at Asserted.
 			if (String.Compare(objectIdType, LogRecord.UnitAsserted, StringComparison.Ordinal) == 0)
@@ -574,11 +571,11 @@ namespace t_vips_analizator
 										// } because BitConverter reads little-endian here, and
 										// bytes 4 to 8 are month, day, hour, minute and second.
 										byte[] b = varList[i][j + corIndexes[i]].Data.ToBytes();
-										byte[] SignificBytes = new[] { b[3], b[2] };
+										byte[] yearBytes = new[] { b[3], b[2] };
 										// An out-of-range byte makes the DateTime constructor
 										// throw. That exception is not caught in this loop, so
 										// Getlog returns "err:".
-										var dt = new DateTime(BitConverter.ToInt16(SignificBytes, 0), b[4], b[5], b[6], b[7], b[8]);
+										var dt = new DateTime(BitConverter.ToInt16(yearBytes, 0), b[4], b[5], b[6], b[7], b[8]);
 										var sb = new StringBuilder();
 										sb.Append(dt.Year.ToString(CultureInfo.InvariantCulture) + "-" + dt.Month.ToString(CultureInfo.InvariantCulture) +
 														 "-" + dt.Day.ToString(CultureInfo.InvariantCulture) + " " + dt.Hour.ToString(CultureInfo.InvariantCulture) +
@@ -896,8 +893,7 @@ namespace t_vips_analizator
 				case "getstatus":
 					try
 					{
-						var r = Getstatus(pars[0].ToString());
-						return r;
+						return Getstatus(pars[0].ToString());
 					}
 					catch (Exception e)
 					{
@@ -909,8 +905,7 @@ namespace t_vips_analizator
 				case "getparams":
 					try
 					{
-						var r = Getparams(pars[0].ToString());
-						return r;
+						return Getparams(pars[0].ToString());
 					}
 					catch (Exception e)
 					{
@@ -922,9 +917,8 @@ namespace t_vips_analizator
 					{
                         // The "as" casts give null for arguments of the wrong type, and the
                         // unboxing cast to DateTime throws instead.
-                        var r = TrapHandle(pars[0] as string, pars[1] as TrapV2Message,
+                        return TrapHandle(pars[0] as string, pars[1] as TrapV2Message,
                                 (DateTime)pars[2]);
-						return r;
 					}
 					catch (Exception e)
 					{
@@ -934,8 +928,7 @@ namespace t_vips_analizator
 				case "getlog":
 					try
 					{
-						var r = Getlog(pars[0] as string, pars[1] as string);
-						return r;
+						return Getlog(pars[0] as string, pars[1] as string);
 					}
 					catch (Exception e)
 					{
@@ -945,8 +938,7 @@ namespace t_vips_analizator
 				case "flush":
 					try
 					{
-						var r = Flush();
-						return r;
+						return Flush();
 					}
 					catch (Exception e)
 					{
